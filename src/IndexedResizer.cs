@@ -144,9 +144,10 @@ namespace BetterImageProcessorIndexedResizing
             ratio = ratio > 1 ? 1 : ratio;
 
             // Truncation rounds down. For example, 1000x500 fitted into 300x300 gives a ratio of
-            // 0.3, so the result is 300x150.
-            int newWidth = (int)(ratio * Width);
-            int newHeight = (int)(ratio * Height);
+            // 0.3, so the result is 300x150. Keep at least 1 px so a very thin image still has
+            // a size that a bitmap accepts.
+            int newWidth = Math.Max(1, (int)(ratio * Width));
+            int newHeight = Math.Max(1, (int)(ratio * Height));
 
             return new Size(newWidth, newHeight);
         }

@@ -52,6 +52,7 @@ namespace BetterImageProcessorIndexedResizing.Tests
         [InlineData(40, 30, 20, -1, 20, 15)]
         [InlineData(40, 30, 0, 0, 40, 30)]
         [InlineData(40, 30, 100, 100, 40, 30)]
+        [InlineData(1000, 2, 100, 0, 100, 1)]
         public void CalculateSize_FitsWithoutEnlarging(int Width, int Height, int MaxWidth, int MaxHeight, int ExpectedWidth, int ExpectedHeight)
         {
             Assert.Equal(new Size(ExpectedWidth, ExpectedHeight), IndexedResizer.CalculateSize(Width, Height, MaxWidth, MaxHeight));
