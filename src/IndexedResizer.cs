@@ -27,10 +27,10 @@ namespace BetterImageProcessorIndexedResizing
                 resizedImage.Palette = source.Palette;
 
                 //Copy from one image to the other
-                BitmapData image8bitSrc = source.LockBits(new Rectangle(0, 0, source.Width, source.Height), ImageLockMode.ReadOnly, source.PixelFormat);
+                BitmapData sourceData = source.LockBits(new Rectangle(0, 0, source.Width, source.Height), ImageLockMode.ReadOnly, source.PixelFormat);
                 try
                 {
-                    BitmapData image8bitDest = resizedImage.LockBits(new Rectangle(0, 0, resizedImage.Width, resizedImage.Height), ImageLockMode.WriteOnly, resizedImage.PixelFormat);
+                    BitmapData resizedData = resizedImage.LockBits(new Rectangle(0, 0, resizedImage.Width, resizedImage.Height), ImageLockMode.WriteOnly, resizedImage.PixelFormat);
                     try
                     {
                         // Both factors are at least 1 because the output is never enlarged. For
@@ -39,11 +39,11 @@ namespace BetterImageProcessorIndexedResizing
                         double scaleFactorX = source.Width / (double)resizedImage.Width;
                         double scaleFactorY = source.Height / (double)resizedImage.Height;
 
-                        IntPtr pSrc = image8bitSrc.Scan0;
-                        int srcStride = image8bitSrc.Stride;
+                        IntPtr pSrc = sourceData.Scan0;
+                        int srcStride = sourceData.Stride;
 
-                        IntPtr pDest = image8bitDest.Scan0;
-                        int destStride = image8bitDest.Stride;
+                        IntPtr pDest = resizedData.Scan0;
+                        int destStride = resizedData.Stride;
 
                         int bitsPerPixel = Image.GetPixelFormatSize(source.PixelFormat);
 
@@ -116,12 +116,12 @@ namespace BetterImageProcessorIndexedResizing
                     {
                         // Unlock in finally so that the bitmap is not left locked if copying
                         // throws.
-                        resizedImage.UnlockBits(image8bitDest);
+                        resizedImage.UnlockBits(resizedData);
                     }
                 }
                 finally
                 {
-                    source.UnlockBits(image8bitSrc);
+                    source.UnlockBits(sourceData);
                 }
             }
             return resizedImage;
