@@ -104,7 +104,7 @@ namespace BetterImageProcessorIndexedResizing
                                 {
                                     for (int x = 0; x < resizedImage.Width; x++)
                                     {
-                                        *pDestWriter = *(byte*)(pSrc.ToInt64() + (int)Math.Floor(y * scaleFactorY) * (int)srcStride + (int)Math.Floor(x * scaleFactorX));
+                                        *pDestWriter = *(byte*)(pSrc.ToInt64() + (int)Math.Floor(y * scaleFactorY) * srcStride + (int)Math.Floor(x * scaleFactorX));
                                         pDestWriter++;
                                     }
                                     pDestWriter += nOffset;
